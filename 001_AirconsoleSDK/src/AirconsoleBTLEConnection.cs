@@ -571,6 +571,21 @@ namespace AirconsoleSDK
         }
 
         /// <summary>
+        /// Records a port's data notification state and hands its data to DataChar_ValueChanged
+        /// </summary>
+        /// <param name="index">The port's slot (port - 1)</param>
+        /// <param name="enabled">True once notifications are on, false once they are off</param>
+        private void notifyEnabled(int index, bool enabled)
+        {
+            dataCharNotify[index] = enabled;
+            dataChars[index].ValueChanged -= DataChar_ValueChanged;
+            if (enabled)
+            {
+                dataChars[index].ValueChanged += DataChar_ValueChanged;
+            }
+        }
+
+        /// <summary>
         /// Sets the current battery level
         /// </summary>
         /// <param name="level">The received battery level</param>

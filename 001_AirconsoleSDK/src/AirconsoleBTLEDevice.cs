@@ -25,7 +25,7 @@ namespace AirconsoleSDK
         /// </summary>
         public override bool EqualsDevice(AirconsoleDevice device)
         {
-            bool result = base.Equals(device);
+            bool result = base.EqualsDevice(device);
             if (result)
             {
                 if (device is AirconsoleBTLEDevice)
