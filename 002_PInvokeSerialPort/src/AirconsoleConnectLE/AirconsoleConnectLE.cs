@@ -132,9 +132,7 @@ namespace AirconsoleConnectLE
 
             // Get list
             string result = executeCommand("list");
-            // Splitting on '\n' alone leaves any '\r' on each line. The PortName capture takes
-            // everything after '=', so a port name can keep a trailing '\r'.
-            string[] lines = result.Split('\n');
+            string[] lines = result.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None);
 
             // Scan output for matching lines, process into port pairs
             Regex regex = new Regex(@"(CNC.*)\s+PortName=(.*)", RegexOptions.IgnoreCase);
@@ -256,7 +254,7 @@ namespace AirconsoleConnectLE
             mgr = Airconsole.Manager;
             mgr.DeviceAdded += new AirconsoleMgrDelegate(OnDeviceAdded);
             mgr.DeviceRemoved += new AirconsoleMgrDelegate(OnDeviceRemoved);
-            scanning = mgr.StartScanning(AirconsoleTransport.BluetoothLE, null);
+            scanning = mgr.StartScanning(AirconsoleTransport.TRANSPORT_BTLE, null);
 
             updateUI();
         }
@@ -505,11 +503,11 @@ namespace AirconsoleConnectLE
             // as eight.
             if (dataBits == 7)
             {
-                return DataBits.Seven;
+                return DataBits.AC_DATABITS_7;
             }
             else
             {
-                return DataBits.Eight;
+                return DataBits.AC_DATABITS_8;
             }
         }
 
@@ -522,15 +520,15 @@ namespace AirconsoleConnectLE
         {
             switch (parity)
             {
-                case PInvokeSerialPort.Parity.None: return AirconsoleSDK.Parity.None;
-                case PInvokeSerialPort.Parity.Odd: return AirconsoleSDK.Parity.Odd;
-                case PInvokeSerialPort.Parity.Even: return AirconsoleSDK.Parity.Even;
-                case PInvokeSerialPort.Parity.Mark: return AirconsoleSDK.Parity.Mark;
-                case PInvokeSerialPort.Parity.Space: return AirconsoleSDK.Parity.Space;
+                case PInvokeSerialPort.Parity.None: return AirconsoleSDK.Parity.AC_PARITY_NONE;
+                case PInvokeSerialPort.Parity.Odd: return AirconsoleSDK.Parity.AC_PARITY_ODD;
+                case PInvokeSerialPort.Parity.Even: return AirconsoleSDK.Parity.AC_PARITY_EVEN;
+                case PInvokeSerialPort.Parity.Mark: return AirconsoleSDK.Parity.AC_PARITY_MARK;
+                case PInvokeSerialPort.Parity.Space: return AirconsoleSDK.Parity.AC_PARITY_SPACE;
             }
 
             // Any value not named above falls back to no parity.
-            return AirconsoleSDK.Parity.None;
+            return AirconsoleSDK.Parity.AC_PARITY_NONE;
         }
 
         /// <summary>
@@ -542,13 +540,13 @@ namespace AirconsoleConnectLE
         {
             switch (stopBits)
             {
-                case PInvokeSerialPort.StopBits.one: return AirconsoleSDK.StopBits.One;
-                case PInvokeSerialPort.StopBits.two: return AirconsoleSDK.StopBits.Two;
-                case PInvokeSerialPort.StopBits.onePointFive: return AirconsoleSDK.StopBits.OnePointFive;
+                case PInvokeSerialPort.StopBits.one: return AirconsoleSDK.StopBits.AC_STOPBITS_1;
+                case PInvokeSerialPort.StopBits.two: return AirconsoleSDK.StopBits.AC_STOPBITS_2;
+                case PInvokeSerialPort.StopBits.onePointFive: return AirconsoleSDK.StopBits.AC_STOPBITS_1_5;
             }
 
             // Any value not named above falls back to one stop bit.
-            return AirconsoleSDK.StopBits.One;
+            return AirconsoleSDK.StopBits.AC_STOPBITS_1;
         }
 
         /// <summary>
@@ -569,7 +567,7 @@ namespace AirconsoleConnectLE
                 // Stop scanning if required
                 if (scanning)
                 {
-                    mgr.StopScanning(AirconsoleTransport.BluetoothLE);
+                    mgr.StopScanning(AirconsoleTransport.TRANSPORT_BTLE);
                     scanning = false;
                 }
 
@@ -757,7 +755,7 @@ namespace AirconsoleConnectLE
             // Restart scanning if required
             if (!scanning)
             {
-                mgr.StartScanning(AirconsoleTransport.BluetoothLE, null);
+                scanning = mgr.StartScanning(AirconsoleTransport.TRANSPORT_BTLE, null);
             }
         }
 
