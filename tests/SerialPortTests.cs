@@ -37,7 +37,7 @@ namespace Tests
 
         readonly Port port = new Port(@"\\.\CNCB7");
         readonly List<byte> received = new List<byte>();
-        readonly string aEnd = Path.Combine(Path.GetTempPath(), "CNCA7");
+        readonly string aEnd = Path.Combine(ProgramWindow.PairDir, "CNCA7");
 
         public SerialPortTests()
         {

@@ -33,6 +33,7 @@ typedef unsigned int DWORD;
 
 typedef struct {
     int fd;
+    unsigned long pair;
     char link[512];
     volatile DWORD mask;
     unsigned char esc;
@@ -50,6 +51,10 @@ static const struct { speed_t speed; int baud; } speeds[] = {
     { B19200, 19200 }, { B38400, 38400 }, { B57600, 57600 }, { B115200, 115200 },
     { B230400, 230400 }, { B460800, 460800 }, { B921600, 921600 }
 };
+
+/* The pairs whose B end is open: a port is opened by one at a time */
+static unsigned long in_use[64];
+static int n_in_use;
 
 static int a_open(port_t *p)
 {
@@ -107,6 +112,11 @@ void *CreateFileA(const char *name, DWORD access, DWORD share, void *security, D
         errno = 2;
         return (void *)-1;
     }
+    for (a = 0; a < n_in_use; a++)
+        if (in_use[a] == pair) {
+            errno = 5; /* ERROR_ACCESS_DENIED */
+            return (void *)-1;
+        }
     fd = posix_openpt(O_RDWR | O_NOCTTY | O_NONBLOCK);
     if (fd < 0 || grantpt(fd) || unlockpt(fd) || (a = open(ptsname(fd), O_RDWR | O_NOCTTY)) < 0) {
         errno = 2;
@@ -120,6 +130,8 @@ void *CreateFileA(const char *name, DWORD access, DWORD share, void *security, D
     close(a);
     p = calloc(1, sizeof(port_t));
     p->fd = fd;
+    p->pair = pair;
+    in_use[n_in_use++] = pair;
     pthread_mutex_init(&p->lock, NULL);
     snprintf(p->link, sizeof(p->link), "%s/CNCA%lu", dir ? dir : "/tmp", pair);
     unlink(p->link);
@@ -129,6 +141,10 @@ void *CreateFileA(const char *name, DWORD access, DWORD share, void *security, D
 
 BOOL CloseHandle(port_t *p)
 {
+    int i;
+    for (i = 0; i < n_in_use; i++)
+        if (in_use[i] == p->pair)
+            in_use[i] = in_use[--n_in_use];
     close(p->fd);
     unlink(p->link);
     pthread_mutex_destroy(&p->lock);
