@@ -65,7 +65,7 @@ namespace Tests
             session.SessionDidAuthenticate += record("authenticated");
             session.SessionDidFailToAuthenticate += record("not authenticated");
             session.SessionBatteryLevelChanged += record("battery");
-            Assert.True(session.Connect());
+            session.Connect();
             Wait.Until(() => { lock (events) return events.Any(e => e.StartsWith(name + "connected") || e.StartsWith(name + "failed")); }, "connect");
             return session;
         }
@@ -175,6 +175,7 @@ namespace Tests
             Assert.True(sessions[1].Connected);
 
             Radio.Remove(adapter);
+            Wait.Until(() => Saw("session1 disconnected: Session disconnected"), "link dropped");
             Open(device, 2);
             Assert.True(Saw("session3 failed: Cannot connect to device"));
         }

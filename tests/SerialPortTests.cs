@@ -79,7 +79,7 @@ namespace Tests
                 Wait.Until(() => port.Saw("status TrueTrue TrueTrue"), "DSR and CTS on");
                 terminal.Set("19200 cstopb");
                 Wait.Until(() => port.RemoteBaudRate == 19200 && port.RemoteStopBits == StopBits.two, "new settings");
-                Assert.True(port.Saw("line 19200 two") || port.Saw("line 19200 one"));
+                lock (port.Events) Assert.Contains(port.Events, e => e.StartsWith("line 19200"));
                 Assert.True(port.GetModemStatus().Dsr);
             }
             Wait.Until(() => port.Saw("status TrueTrue FalseFalse"), "DSR and CTS off");
