@@ -228,7 +228,7 @@ BOOL ReadFile(port_t *p, unsigned char *buffer, DWORD size, DWORD *read_count, v
     r = read(p->fd, data, (size - n) / 2 < sizeof(data) ? (size - n) / 2 : sizeof(data));
     for (i = 0; i < r; i++) {
         buffer[n++] = data[i];
-        if (data[i] == p->esc && p->options)
+        if (p->esc && data[i] == p->esc)
             buffer[n++] = 0;
     }
     pthread_mutex_unlock(&p->lock);
