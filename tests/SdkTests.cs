@@ -75,10 +75,11 @@ namespace Tests
             byte[] data = new byte[count];
             Assert.True(Task.Run(() =>
             {
-                for (int done = 0; done < count;)
+                int done = 0;
+                do
                 {
                     done += stream.Read(data, done, count - done);
-                }
+                } while (done < count);
             }).Wait(TimeSpan.FromSeconds(60)), "timed out reading");
             return data;
         }
@@ -178,6 +179,18 @@ namespace Tests
             Wait.Until(() => Saw("session1 disconnected: Session disconnected"), "link dropped");
             Open(device, 2);
             Assert.True(Saw("session3 failed: Cannot connect to device"));
+
+            // A port beyond the twelve an adapter can have
+            Assert.False(Open(device, 13).Connecting);
+            lock (events) Assert.Contains(events, e => e.StartsWith("session4 failed: "));
+
+            // With the radio off the attempt fails, and leaves the port free for the next one
+            Radio.Add(adapter);
+            Radio.Present = false;
+            Open(device, 2);
+            Radio.Present = true;
+            Assert.True(Saw("session5 failed: Cannot connect to device"));
+            Assert.True(Open(device, 2).Connected);
         }
 
         [Fact]
@@ -193,6 +206,7 @@ namespace Tests
             // Flush drops what has arrived and not been read
             adapter.Push(1, new byte[] { (byte)'x', (byte)'y' });
             Wait.Until(() => session.InputStream.Length == 2, "input");
+            Assert.Empty(Read(session.InputStream, 0));
             session.Flush();
             adapter.Push(1, new byte[] { (byte)'z' });
             Assert.Equal(new[] { (byte)'z' }, Read(session.InputStream, 1));
@@ -317,6 +331,17 @@ namespace Tests
             session.Disconnect();
             Assert.True(Saw("session0 disconnected: Session disconnected"));
             Assert.False(session.Connected);
+
+            // The same session connects again and carries data; input not read by its disconnect
+            // is dropped, and a read after it returns 0
+            session.Connect();
+            Wait.Until(() => session.Connected, "connected again");
+            session.OutputStream.Write(new byte[] { 7 }, 0, 1);
+            Assert.Equal(new byte[] { 7 }, Read(session.InputStream, 1));
+            adapter.Push(1, new byte[] { 8 });
+            Wait.Until(() => session.InputStream.Length == 1, "input");
+            session.Disconnect();
+            Assert.Equal(0, session.InputStream.Read(new byte[1], 0, 1));
 
             // The adapter drops the link
             session = Open(device, 1);

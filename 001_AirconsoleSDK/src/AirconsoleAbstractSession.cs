@@ -159,11 +159,17 @@ namespace AirconsoleSDK
             {
                 if (!this.disposed)
                 {
-                    if (disposing)
+                    lock (lockObj)
                     {
-                        buffer = null;
+                        if (disposing)
+                        {
+                            buffer = null;
+                        }
+                        // What was not read is dropped with the buffer, so a Read that wakes
+                        // after this copies nothing.
+                        offset = 0;
+                        this.disposed = true;
                     }
-                    this.disposed = true;
                     // Setting the event on dispose wakes any blocked Read. Its loop then sees
                     // disposed and returns 0.
                     _DataReady.Set();
@@ -174,6 +180,23 @@ namespace AirconsoleSDK
             public override void Flush()
             {
                 SetLength(0);
+            }
+
+            /// <summary>
+            /// A stream disposed by a disconnect or a failed attempt is opened again, empty, for
+            /// the session's next connect.
+            /// </summary>
+            public void Reopen(int size)
+            {
+                lock (lockObj)
+                {
+                    if (this.disposed)
+                    {
+                        this.buffer = new byte[size];
+                        this.disposed = false;
+                        _DataReady.Reset();
+                    }
+                }
             }
 
             public override void Write(byte[] in_buffer, int in_offset, int in_count)
@@ -229,7 +252,7 @@ namespace AirconsoleSDK
                             }
                         }
                     }
-                } while (c == 0 && !this.disposed);
+                } while (c == 0 && count > 0 && !this.disposed);
                 // After draining, the event is cleared so the next Read waits for new data.
                 lock (lockObj)
                 {
@@ -517,19 +540,22 @@ namespace AirconsoleSDK
             setConnectionError(null);
             this.rxByteCount = 0;
             this.txByteCount = 0;
-            // Telnet state is cleared before connectImpl, so bytes from a new link never meet
-            // state left over from an earlier session.
+            // Telnet state is cleared and the streams opened again before connectImpl, so bytes
+            // from a new link never meet state left over from an earlier session.
             resetTelnet();
+            inputStream.Reopen(1024 * 8);
+            outputStream.Reopen(1024 * 8);
             try
             {
                 this.connected = connectImpl();
             }
-            catch (IOException e)
+            catch (Exception e)
             {
-                // The flags are cleared before rethrowing so that Connect can be called again.
+                // Any failure of the link is a failed attempt: the flags are cleared and the
+                // reason is reported through SessionFailedToConnect below.
                 this.connecting = false;
                 this.connected = false;
-                throw e;
+                setConnectionError(e.Message);
             }
             if (this.connected)
             {
@@ -859,9 +885,13 @@ namespace AirconsoleSDK
         private void writeBytesToDevice(byte[] buff, int length)
         {
             // Counts bytes on the wire after escaping, including Telnet negotiation and COM-PORT
-            // commands, not just user data.
-            txByteCount += length;
-            writeBytesToDeviceImpl(buff, length);
+            // commands, not just user data. The RX thread holds the lock while it answers the
+            // device, so no user data lands inside a subnegotiation it sends.
+            lock (sessionLock)
+            {
+                txByteCount += length;
+                writeBytesToDeviceImpl(buff, length);
+            }
         }
 
         protected abstract bool connectImpl();

@@ -341,9 +341,10 @@ namespace AirconsoleSDK
                     }
                 }
             }
-            catch (OperationCanceledException)
+            catch (Exception)
             {
-                // Connection timed out
+                // Connection timed out, or the device could not be reached (the radio off, say):
+                // the attempt fails and connect() releases the device
             }
 
             // The overflow characteristic is required to count as connected. Battery and data
@@ -484,10 +485,8 @@ namespace AirconsoleSDK
                 status = STATUS_CONNECTING;
                 var task = connectAsync();
                 // The wait allows one second more than CONNECT_TIMEOUT, which is 31 s. If the wait
-                // times out, reading task.Result still blocks until connectAsync finishes.
-                task.Wait(CONNECT_TIMEOUT * 1000 + 1000);
-
-                if (task.Result)
+                // times out, the attempt counts as failed and task.Result is not read.
+                if (task.Wait(CONNECT_TIMEOUT * 1000 + 1000) && task.Result)
                 {
                     status = STATUS_CONNECTED;
                 }
@@ -509,8 +508,10 @@ namespace AirconsoleSDK
         public void disconnect()
         {
             // The dictionary entry is removed first, so the next getConnectionForDevice call
-            // builds a fresh instance.
+            // builds a fresh instance. The status is reset at once, so ports released while the
+            // listeners are told below start no second disconnect.
             removeConnectionForDevice(device);
+            status = STATUS_DISCONNECTED;
             // The stop flag is checked only between commands. The wait command queued next wakes a
             // thread blocked in Take so that it can see the flag.
             stopCommandQueue = true;
@@ -538,14 +539,16 @@ namespace AirconsoleSDK
             }
             svcs.Clear();
 
-            // Tell listeners we are disconnected
+            // Tell listeners we are disconnected, once each; no port stays counted
             for (int i = 0; i < MAX_PORT_COUNT; i++)
             {
                 if (listeners[i] != null)
                 {
                     listeners[i].disconnected();
+                    listeners[i] = null;
                 }
             }
+            connectionCount = 0;
         }
 
         /// <summary>

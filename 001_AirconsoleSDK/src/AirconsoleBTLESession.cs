@@ -39,6 +39,8 @@ namespace AirconsoleSDK
         protected override void disconnectImpl()
         {
             conn.disconnectFromPort(portIndex, this);
+            // The receive thread is woken so that it sees the session has ended and exits
+            _DataReady.Set();
         }
 
         protected override void writeBytesToDeviceImpl(byte[] buff, int length)
@@ -49,7 +51,7 @@ namespace AirconsoleSDK
         protected override void rxThreadImpl()
         {
             // Loops while the session is connected or connecting; it blocks in WaitOne until data
-            // arrives, so the exit check runs only after a wake-up.
+            // arrives or the session disconnects, so the exit check runs only after a wake-up.
             while (Connected || Connecting)
             {
                 // wait for data available

@@ -135,10 +135,15 @@ namespace Windows.Devices.Bluetooth
         }
 
         /// <summary>
-        /// Null when no radio is present or no adapter with that address is in range.
+        /// Null when no adapter with that address is in range; fails, as Windows does, while the
+        /// radio is off.
         /// </summary>
         public static Task<BluetoothLEDevice> FromBluetoothAddressAsync(ulong bluetoothAddress)
         {
+            if (!Radio.Present)
+            {
+                return Task.FromException<BluetoothLEDevice>(new Exception("The device is not ready for use"));
+            }
             Adapter adapter = Radio.Find(bluetoothAddress);
             return Task.FromResult(adapter == null ? null : new BluetoothLEDevice(adapter));
         }
