@@ -289,6 +289,9 @@ namespace Tests
                 window.Click("bnConnect");
                 taken.Close();
                 Wait.Until(() => window.Showed("Cannot open COM port"), "port in use");
+                // Nothing is left connecting: the controls come back
+                window.Do("cbAirconsole", c => ((ComboBox)c).SelectedIndex = 1);
+                Assert.True(window.Get("bnConnect", c => c.Enabled && c.Text == "Connect"));
 
                 Radio.Remove(one);
                 window.Click("bnConnect");

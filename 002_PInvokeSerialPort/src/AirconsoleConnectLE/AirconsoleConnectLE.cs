@@ -589,9 +589,19 @@ namespace AirconsoleConnectLE
 
                 // Initiate connect process
                 connecting = sess.Connect();
+                // False means the attempt has already ended, so the session and port are released
+                if (!connecting)
+                {
+                    doDisconnect();
+                }
 
                 // update UI
                 updateUI();
+            }
+            else
+            {
+                // The port could not be opened, so nothing is connecting
+                connecting = false;
             }
         }
 
@@ -702,17 +712,19 @@ namespace AirconsoleConnectLE
         {
             const int BUFFER_SIZE = 64;
 
-            // sess is read from this thread while doDisconnect on another thread can set it to
-            // null. The check only covers the start of each pass through the loop.
-            while ((sess != null) && sess.Connected)
+            // doDisconnect on another thread can set sess and serialPort to null at any time, so
+            // each is read once into a local before it is checked and used.
+            AirconsoleSession session;
+            while (((session = sess) != null) && session.Connected)
             {
                 // Each read gets a fresh 64-byte buffer. Only the first count bytes are forwarded,
                 // and a read of 0 forwards nothing.
                 byte[] data = new byte[BUFFER_SIZE];
                 int count = inputStream.Read(data, 0, data.Length);
-                if ((count > 0) && (serialPort != null))
+                SerialPort port = serialPort;
+                if ((count > 0) && (port != null))
                 {
-                    serialPort.Write(data, count);
+                    port.Write(data, count);
                 }
             }
             doDisconnect();
@@ -968,22 +980,24 @@ namespace AirconsoleConnectLE
             public override void OnStatusChange(ModemStatus mask, ModemStatus state)
             {
                 Console.WriteLine("OnStatusChange");
+                // parent.sess is read once, as doDisconnect can clear it meanwhile
+                AirconsoleSession sess = parent.sess;
 
                 if (mask.Dsr)
                 {
                     Console.WriteLine("DSR changed to: " + state.Dsr);
-                    if (parent.sess != null)
+                    if (sess != null)
                     {
-                        parent.sess.SetDTR(state.Dsr);
+                        sess.SetDTR(state.Dsr);
                     }
                 }
 
                 if (mask.Cts)
                 {
                     Console.WriteLine("CTS changed to: " + state.Cts);
-                    if (parent.sess != null)
+                    if (sess != null)
                     {
-                        parent.sess.SetRTS(state.Cts);
+                        sess.SetRTS(state.Cts);
                     }
                 }
             }
@@ -995,9 +1009,10 @@ namespace AirconsoleConnectLE
             protected override void OnBreak()
             {
                 Console.WriteLine("Break detected");
-                if (parent.sess != null)
+                AirconsoleSession sess = parent.sess;
+                if (sess != null)
                 {
-                    parent.sess.SendBreak();
+                    sess.SendBreak();
                 }
             }
 
@@ -1008,9 +1023,10 @@ namespace AirconsoleConnectLE
             protected override void OnLineSettingsChanged()
             {
                 Console.WriteLine("Line settings changed");
-                if (parent.sess != null)
+                AirconsoleSession sess = parent.sess;
+                if (sess != null)
                 {
-                    parent.sess.SetLineParameters(RemoteBaudRate, convertDataBits(RemoteDataBits),
+                    sess.SetLineParameters(RemoteBaudRate, convertDataBits(RemoteDataBits),
                     convertParity(RemoteParity), convertStopBits(RemoteStopBits));
                 }
             }
