@@ -43,7 +43,7 @@ start)
     export AIRCONSOLE_STANDIN_ADAPTERS="${AIRCONSOLE_STANDIN_ADAPTERS-Airconsole-1:1,Airconsole-2:2}"
     echo "Adapters in range: $AIRCONSOLE_STANDIN_ADAPTERS"
     echo "The A end of pair 0, for a terminal program while connected: ${COM0COM_STANDIN_DIR:-/tmp}/CNCA0"
-    exe=002_PInvokeSerialPort/src/AirconsoleConnectLE/bin/Debug/net48/AirconsoleConnectLE.exe
+    exe=AirconsoleConnectLE/bin/Debug/net48/AirconsoleConnectLE.exe
     if [ -n "${DISPLAY:-}" ]; then
         mono "$exe"
     else
@@ -52,10 +52,10 @@ start)
     ;;
 example)
     need
-    dotnet build 001_AirconsoleSDK/example/Example.csproj
+    dotnet build AirconsoleExample/Example.csproj
     shift
     AIRCONSOLE_STANDIN_ADAPTERS="${AIRCONSOLE_STANDIN_ADAPTERS-Airconsole-1:1,Airconsole-2:2}" \
-        mono 001_AirconsoleSDK/example/bin/Debug/net48/Example.exe "$@"
+        mono AirconsoleExample/bin/Debug/net48/Example.exe "$@"
     ;;
 *)
     echo "usage: ./run.sh test | start | example [FILTER]" >&2
