@@ -693,7 +693,7 @@ namespace AirconsoleSDK
             // Keepalive probe: a COM-PORT baud-rate request (suboption 1) with a zero value. It
             // sends no new rate and gets a reply from the device, and any reply counts as received
             // traffic.
-            byte[] ka = { TELNET_IAC, TELNET_SB, TELOPT_COM_PORT_OPTION, 1, 0, 0, 0, (byte)0, TELNET_IAC, TELNET_SE };
+            byte[] ka = { TELNET_IAC, TELNET_SB, TELOPT_COM_PORT_OPTION, RFC2217.TELOPT_COM_PORT_SET_BAUDRATE, 0, 0, 0, 0, TELNET_IAC, TELNET_SE };
             while (true)
             {
                 byte[] obuf = new byte[512];
@@ -803,7 +803,7 @@ namespace AirconsoleSDK
                 }
             }
             // Suboption 0 requests the device signature, which arrives later as reply 100.
-            sendEmptySubOption(TELOPT_COM_PORT_OPTION, 0);
+            sendEmptySubOption(TELOPT_COM_PORT_OPTION, RFC2217.TELOPT_COM_PORT_SIGNATURE);
 
             // While connected, these calls only send requests. The stored fields change when the
             // device replies, so the initial values are sent unchanged.
@@ -821,7 +821,7 @@ namespace AirconsoleSDK
             }
             SetDTR(dtr);
             SetRTS(rts);
-            sendCharSubOption(TELOPT_COM_PORT_OPTION, 5 /*SET CONTROL*/, telnetBREAK(false));
+            sendCharSubOption(TELOPT_COM_PORT_OPTION, RFC2217.TELOPT_COM_PORT_SET_CONTROL, telnetBREAK(false));
             sendCharSubOption(TELOPT_COM_PORT_OPTION, 12 /*MSR mask*/, 3); /* CTS + DSR */
             sendCharSubOption(TELOPT_COM_PORT_OPTION, 11 /*LSTATE mask*/, 255); /* all flags */
         }
@@ -832,10 +832,10 @@ namespace AirconsoleSDK
             // next connect. When connected, the getters only update from device replies.
             if (connected)
             {
-                sendIntSubOption(TELOPT_COM_PORT_OPTION, 1 /*BAUDRATE REQ*/, baudRate);
-                sendCharSubOption(TELOPT_COM_PORT_OPTION, 2 /*DATA*/, telnetDataBits(dataBits));
-                sendCharSubOption(TELOPT_COM_PORT_OPTION, 3 /*PARITY*/, telnetParity(parity));
-                sendCharSubOption(TELOPT_COM_PORT_OPTION, 4 /*STOP*/, telnetStopSize(stopBits));
+                sendIntSubOption(TELOPT_COM_PORT_OPTION, RFC2217.TELOPT_COM_PORT_SET_BAUDRATE, baudRate);
+                sendCharSubOption(TELOPT_COM_PORT_OPTION, RFC2217.TELOPT_COM_PORT_SET_DATASIZE, telnetDataBits(dataBits));
+                sendCharSubOption(TELOPT_COM_PORT_OPTION, RFC2217.TELOPT_COM_PORT_SET_PARITY, telnetParity(parity));
+                sendCharSubOption(TELOPT_COM_PORT_OPTION, RFC2217.TELOPT_COM_PORT_SET_STOPSIZE, telnetStopSize(stopBits));
             }
             else
             {
@@ -852,7 +852,7 @@ namespace AirconsoleSDK
             // otherwise updated from the device's line-state reply.
             if (connected)
             {
-                sendCharSubOption(TELOPT_COM_PORT_OPTION, 5 /*SET CONTROL*/, telnetFlowControl(flowControl));
+                sendCharSubOption(TELOPT_COM_PORT_OPTION, RFC2217.TELOPT_COM_PORT_SET_CONTROL, telnetFlowControl(flowControl));
             }
             else
             {
@@ -863,18 +863,18 @@ namespace AirconsoleSDK
         public void SendBreak()
         {
             // Send a BREAK (on then off)
-            sendCharSubOption(TELOPT_COM_PORT_OPTION, 5 /*SET CONTROL*/, telnetBREAK(true));
-            sendCharSubOption(TELOPT_COM_PORT_OPTION, 5 /*SET CONTROL*/, telnetBREAK(false));
+            sendCharSubOption(TELOPT_COM_PORT_OPTION, RFC2217.TELOPT_COM_PORT_SET_CONTROL, telnetBREAK(true));
+            sendCharSubOption(TELOPT_COM_PORT_OPTION, RFC2217.TELOPT_COM_PORT_SET_CONTROL, telnetBREAK(false));
         }
 
         public void SetDTR(bool enabled)
         {
-            sendCharSubOption(TELOPT_COM_PORT_OPTION, 5 /*SET CONTROL*/, telnetDTR(enabled));
+            sendCharSubOption(TELOPT_COM_PORT_OPTION, RFC2217.TELOPT_COM_PORT_SET_CONTROL, telnetDTR(enabled));
         }
 
         public void SetRTS(bool enabled)
         {
-            sendCharSubOption(TELOPT_COM_PORT_OPTION, 5 /*SET CONTROL*/, telnetRTS(enabled));
+            sendCharSubOption(TELOPT_COM_PORT_OPTION, RFC2217.TELOPT_COM_PORT_SET_CONTROL, telnetRTS(enabled));
         }
 
         public void Flush()
@@ -1186,9 +1186,9 @@ namespace AirconsoleSDK
         {
             switch (subOpt)
             {
-                // 37 is the authentication option (TELOPT_AUTHENTICATION). Its payload starts with
-                // a command byte such as IS, SEND or REPLY.
-                case 37:
+                // The authentication option's payload starts with a command byte such as IS, SEND or
+                // REPLY.
+                case TELOPT_AUTHENTICATION:
                     if (subLen >= 1)
                     {
                         switch (subBuf[0])
@@ -1216,7 +1216,7 @@ namespace AirconsoleSDK
                                     byte[] buf = new byte[authData.Length + 3];
                                     buf[0] = TELAUTH_CMD_IS;
                                     buf[1] = TELAUTH_TYPE_PLAIN;
-                                    buf[2] = 0;
+                                    buf[2] = TELAUTH_CLIENT_TO_SERVER | TELAUTH_HOW_ONE_WAY;
                                     System.Array.Copy(authData, 0, buf, 3, authData.Length);
                                     sendDataSubOption(TELOPT_AUTHENTICATION, buf);
                                 }
@@ -1251,12 +1251,12 @@ namespace AirconsoleSDK
                     {
                         // Device replies use the request code plus 100. For example, the baud-rate
                         // request 1 is answered by 101, and the signature request 0 by 100.
-                        case 100: // Signature reply
+                        case RFC2217.TELOPT_COM_PORT_SERVER_PREFIX + RFC2217.TELOPT_COM_PORT_SIGNATURE:
                             if (len <= 0) break;
                             signature = System.Text.Encoding.UTF8.GetString(subBuf, 1, len);
                             fireSignatureChanged();
                             break;
-                        case 107: // MSR REPLY
+                        case RFC2217.TELOPT_COM_PORT_SERVER_PREFIX + RFC2217.TELOPT_COM_PORT_NOTIFY_MODEMSTATE:
                             if (len != 1) break;
                             val = subBuf[1];
                             // prevMsr is updated only on a real change, so after an event it holds
@@ -1268,30 +1268,29 @@ namespace AirconsoleSDK
                                 fireModemStatusChanged();
                             }
                             break;
-                        // Line-state replies reuse the SET CONTROL values: 8 and 9 for DTR, 11 and
-                        // 12 for RTS, and 1, 2, 3 and 19 for flow control. Events fire only when
-                        // the stored value changes.
-                        case 105: // LINE STATE REPLY
+                        // SET CONTROL replies carry the values of the requests: DTR and RTS on or
+                        // off, or the flow control. Events fire only when the stored value changes.
+                        case RFC2217.TELOPT_COM_PORT_SERVER_PREFIX + RFC2217.TELOPT_COM_PORT_SET_CONTROL:
                             if (len != 1) break;
                             val = subBuf[1];
                             switch (val)
                             {
-                                case 8: /* DTR on */
+                                case RFC2217.TELOPT_COM_PORT_DTR_ON:
                                     if (!dtr) { dtr = true; fireLinePropertiesChanged(); }
                                     break;
-                                case 9: /* DTR off */
+                                case RFC2217.TELOPT_COM_PORT_DTR_OFF:
                                     if (dtr) { dtr = false; fireLinePropertiesChanged(); }
                                     break;
-                                case 11: /* RTS on */
+                                case RFC2217.TELOPT_COM_PORT_RTS_ON:
                                     if (!rts) { rts = true; fireLinePropertiesChanged(); }
                                     break;
-                                case 12: /* RTS off */
+                                case RFC2217.TELOPT_COM_PORT_RTS_OFF:
                                     if (rts) { rts = false; fireLinePropertiesChanged(); }
                                     break;
-                                case 1:  /* NONE */
-                                case 2: /* XON/XOFF */
-                                case 3: /* HARDWARE */
-                                case 19: /* DSR */
+                                case RFC2217.TELOPT_COM_PORT_FLOW_NONE:
+                                case RFC2217.TELOPT_COM_PORT_FLOW_SOFTWARE:
+                                case RFC2217.TELOPT_COM_PORT_FLOW_HARDWARE:
+                                case RFC2217.TELOPT_COM_PORT_FLOW_HARDWARE_DSR:
                                     FlowControl fc = configFlowControl(val);
                                     if (fc != flowControl) { flowControl = fc; fireLinePropertiesChanged(); }
                                     break;
@@ -1299,7 +1298,7 @@ namespace AirconsoleSDK
                                     break;
                             }
                             break;
-                        case 101: // Baud rate reply
+                        case RFC2217.TELOPT_COM_PORT_SERVER_PREFIX + RFC2217.TELOPT_COM_PORT_SET_BAUDRATE:
                             {
                                 if (len != 4)
                                     break;
@@ -1313,7 +1312,7 @@ namespace AirconsoleSDK
                                 }
                                 break;
                             }
-                        case 102: // Data bits
+                        case RFC2217.TELOPT_COM_PORT_SERVER_PREFIX + RFC2217.TELOPT_COM_PORT_SET_DATASIZE:
                             {
                                 if (len != 1)
                                     break;
@@ -1326,7 +1325,7 @@ namespace AirconsoleSDK
                                 }
                                 break;
                             }
-                        case 103: // Parity
+                        case RFC2217.TELOPT_COM_PORT_SERVER_PREFIX + RFC2217.TELOPT_COM_PORT_SET_PARITY:
                             {
                                 if (len != 1)
                                     break;
@@ -1339,7 +1338,7 @@ namespace AirconsoleSDK
                                 }
                                 break;
                             }
-                        case 104: // Stop bits
+                        case RFC2217.TELOPT_COM_PORT_SERVER_PREFIX + RFC2217.TELOPT_COM_PORT_SET_STOPSIZE:
                             {
                                 if (len != 1)
                                     break;
@@ -1442,11 +1441,11 @@ namespace AirconsoleSDK
             switch (configDataBits)
             {
                 case DataBits.AC_DATABITS_7:
-                    telnetSize = 7;
+                    telnetSize = RFC2217.TELOPT_COM_PORT_DATASIZE7;
                     break;
 
                 default:
-                    telnetSize = 8;
+                    telnetSize = RFC2217.TELOPT_COM_PORT_DATASIZE8;
                     break;
             }
 
@@ -1459,7 +1458,7 @@ namespace AirconsoleSDK
 
             switch (telnetDataBits)
             {
-                case 7:
+                case RFC2217.TELOPT_COM_PORT_DATASIZE7:
                     configSize = DataBits.AC_DATABITS_7;
                     break;
 
@@ -1478,23 +1477,23 @@ namespace AirconsoleSDK
             switch (configParity)
             {
                 case Parity.AC_PARITY_ODD:
-                    telnetParity = 2;
+                    telnetParity = RFC2217.TELOPT_COM_PORT_PARITY_ODD;
                     break;
 
                 case Parity.AC_PARITY_EVEN:
-                    telnetParity = 3;
+                    telnetParity = RFC2217.TELOPT_COM_PORT_PARITY_EVEN;
                     break;
 
                 case Parity.AC_PARITY_MARK:
-                    telnetParity = 4;
+                    telnetParity = RFC2217.TELOPT_COM_PORT_PARITY_MARK;
                     break;
 
                 case Parity.AC_PARITY_SPACE:
-                    telnetParity = 5;
+                    telnetParity = RFC2217.TELOPT_COM_PORT_PARITY_SPACE;
                     break;
 
                 default:
-                    telnetParity = 1;
+                    telnetParity = RFC2217.TELOPT_COM_PORT_PARITY_NONE;
                     break;
             }
 
@@ -1507,16 +1506,16 @@ namespace AirconsoleSDK
 
             switch (telnetParity)
             {
-                case 2:
+                case RFC2217.TELOPT_COM_PORT_PARITY_ODD:
                     configParity = Parity.AC_PARITY_ODD;
                     break;
-                case 3:
+                case RFC2217.TELOPT_COM_PORT_PARITY_EVEN:
                     configParity = Parity.AC_PARITY_EVEN;
                     break;
-                case 4:
+                case RFC2217.TELOPT_COM_PORT_PARITY_MARK:
                     configParity = Parity.AC_PARITY_MARK;
                     break;
-                case 5:
+                case RFC2217.TELOPT_COM_PORT_PARITY_SPACE:
                     configParity = Parity.AC_PARITY_SPACE;
                     break;
                 default:
@@ -1534,15 +1533,15 @@ namespace AirconsoleSDK
             switch (configStopSize)
             {
                 case StopBits.AC_STOPBITS_2:
-                    telnetStopSize = 2;
+                    telnetStopSize = RFC2217.TELOPT_COM_PORT_STOP_2;
                     break;
 
                 case StopBits.AC_STOPBITS_1_5:
-                    telnetStopSize = 3;
+                    telnetStopSize = RFC2217.TELOPT_COM_PORT_STOP_15;
                     break;
 
                 default:
-                    telnetStopSize = 1;
+                    telnetStopSize = RFC2217.TELOPT_COM_PORT_STOP_1;
                     break;
             }
 
@@ -1555,11 +1554,11 @@ namespace AirconsoleSDK
 
             switch (telnetStopSize)
             {
-                case 2:
+                case RFC2217.TELOPT_COM_PORT_STOP_2:
                     configStopSize = StopBits.AC_STOPBITS_2;
                     break;
 
-                case 3:
+                case RFC2217.TELOPT_COM_PORT_STOP_15:
                     configStopSize = StopBits.AC_STOPBITS_1_5;
                     break;
 
@@ -1578,19 +1577,19 @@ namespace AirconsoleSDK
             switch (configFlowControl)
             {
                 case FlowControl.AC_FLOW_HARDWARE:
-                    telnetFlow = 3;
+                    telnetFlow = RFC2217.TELOPT_COM_PORT_FLOW_HARDWARE;
                     break;
 
                 case FlowControl.AC_FLOW_SOFTWARE:
-                    telnetFlow = 2;
+                    telnetFlow = RFC2217.TELOPT_COM_PORT_FLOW_SOFTWARE;
                     break;
 
                 case FlowControl.AC_FLOW_HARDWARE_DSR:
-                    telnetFlow = 19;
+                    telnetFlow = RFC2217.TELOPT_COM_PORT_FLOW_HARDWARE_DSR;
                     break;
 
                 default:
-                    telnetFlow = 1;
+                    telnetFlow = RFC2217.TELOPT_COM_PORT_FLOW_NONE;
                     break;
             }
 
@@ -1603,15 +1602,15 @@ namespace AirconsoleSDK
 
             switch (telnetFlowControl)
             {
-                case 3:
+                case RFC2217.TELOPT_COM_PORT_FLOW_HARDWARE:
                     configFlow = FlowControl.AC_FLOW_HARDWARE;
                     break;
 
-                case 2:
+                case RFC2217.TELOPT_COM_PORT_FLOW_SOFTWARE:
                     configFlow = FlowControl.AC_FLOW_SOFTWARE;
                     break;
 
-                case 19:
+                case RFC2217.TELOPT_COM_PORT_FLOW_HARDWARE_DSR:
                     configFlow = FlowControl.AC_FLOW_HARDWARE_DSR;
                     break;
 
@@ -1626,8 +1625,8 @@ namespace AirconsoleSDK
         private byte telnetDTR(bool flag)
         {
             if (flag)
-                return 8; /* DTR ON */
-            return 9; /* DTR OFF */
+                return RFC2217.TELOPT_COM_PORT_DTR_ON;
+            return RFC2217.TELOPT_COM_PORT_DTR_OFF;
         }
 
         /*
@@ -1636,15 +1635,15 @@ namespace AirconsoleSDK
         private byte telnetRTS(bool flag)
         {
             if (flag)
-                return 11; /* RTS ON */
-            return 12; /* RTS OFF */
+                return RFC2217.TELOPT_COM_PORT_RTS_ON;
+            return RFC2217.TELOPT_COM_PORT_RTS_OFF;
         }
 
         private byte telnetBREAK(bool brkOn)
         {
             if (brkOn)
-                return 5; /* BREAK ON */
-            return 6; /* BREAK OFF */
+                return RFC2217.TELOPT_COM_PORT_BREAK_ON;
+            return RFC2217.TELOPT_COM_PORT_BREAK_OFF;
         }
 
         private void fireSessionWillConnect()
