@@ -48,7 +48,7 @@ namespace AirconsoleSDK
         {
             // This overload picks no port itself and relies on the factory's one-argument form for
             // the port 0 default.
-            return AirconsoleSessionFactory.createSession(device);
+            return AirconsoleSessionFactory.CreateSession(device);
         }
 
         // private

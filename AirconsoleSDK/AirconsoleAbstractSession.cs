@@ -631,7 +631,7 @@ namespace AirconsoleSDK
 
         public void Disconnect()
         {
-            bool di = false;
+            bool doDisconnect = false;
             // The flags are checked and cleared under the lock, so only one of several concurrent
             // callers, such as the user and the keepalive timer, runs the disconnect.
             lock (sessionLock)
@@ -640,10 +640,10 @@ namespace AirconsoleSDK
                 {
                     this.connected = false;
                     this.connecting = false;
-                    di = true;
+                    doDisconnect = true;
                 }
             }
-            if (di)
+            if (doDisconnect)
             {
                 // The flags are cleared before the link is closed. Streams are disposed last,
                 // which wakes the blocked TX thread so it can exit.
@@ -1376,8 +1376,7 @@ namespace AirconsoleSDK
         private void sendEmptySubOption(byte option, byte suboption)
         {
             byte[] buf = { TELNET_IAC, TELNET_SB, option, suboption, TELNET_IAC, TELNET_SE };
-            int len = buf.Length;
-            writeBytesToDevice(buf, len);
+            writeBytesToDevice(buf, buf.Length);
         }
 
         private void sendCharSubOption(byte option, byte suboption, byte value)
@@ -1725,7 +1724,7 @@ namespace AirconsoleSDK
 
             public void Start()
             {
-                Task t = Task.Run(() =>
+                Task.Run(() =>
                 {
                     // Returns early when Cancel signals, or after timeout ms. The session is
                     // disconnected only if no cancel happened.

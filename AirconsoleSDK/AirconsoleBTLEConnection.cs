@@ -15,7 +15,7 @@ namespace AirconsoleSDK
     /// This class acts as a thread-safe wrapper for AirConsole to transmit
     /// from a single thread to an AirConsole BTLE device.  Threading is handled here.
     /// </summary>
-    internal partial class AirconsoleBTLEConnection
+    internal class AirconsoleBTLEConnection
     {
         private const int MAX_PORT_COUNT = 12;
         private const int CONNECT_TIMEOUT = 30;
@@ -252,11 +252,6 @@ namespace AirconsoleSDK
 
             try
             {
-                // cts is never passed to any awaited call, so this timeout does not cancel
-                // discovery. The overall limit comes from the Wait in connect().
-                CancellationTokenSource cts = new CancellationTokenSource();
-                cts.CancelAfter(CONNECT_TIMEOUT * 1000);
-
                 dev = await BluetoothLEDevice.FromBluetoothAddressAsync(device.Address);
 
                 if (dev != null)

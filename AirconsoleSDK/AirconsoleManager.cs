@@ -104,9 +104,7 @@ namespace AirconsoleSDK
             get
             {
                 // A copy, so callers can iterate while discovery events change the real list.
-                List<AirconsoleDevice> deviceListCopy = new List<AirconsoleDevice>(deviceList);
-
-                return deviceListCopy;
+                return new List<AirconsoleDevice>(deviceList);
             }
         }
 
@@ -115,8 +113,8 @@ namespace AirconsoleSDK
 
         private void OnDeviceDiscovered(AirconsoleDevice device)
         {
-            // find exiting device
-            /// to update the properties
+            // find existing device
+            // to update the properties
             AirconsoleDevice existingDevice = findExisting(device);
             // A rediscovered device replaces the stored instance, and DeviceAdded fires again
             // carrying the updated properties.

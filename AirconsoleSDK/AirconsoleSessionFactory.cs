@@ -33,7 +33,7 @@ namespace AirconsoleSDK
         /// <summary>
         /// Shortcut for the first port.
         /// </summary>
-        public static AirconsoleSession createSession(AirconsoleDevice device)
+        public static AirconsoleSession CreateSession(AirconsoleDevice device)
         {
             return CreateSession(device, 1);
         }
