@@ -135,7 +135,6 @@ namespace AirconsoleConnectLE
             string[] lines = result.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None);
 
             // Scan output for matching lines, process into port pairs
-            Regex regex = new Regex(@"(CNC.*)\s+PortName=(.*)", RegexOptions.IgnoreCase);
             // setupc lists each pair as two consecutive lines, A then B, so lines are taken two at
             // a time. A trailing odd line is skipped. A pair is dropped unless both lines match.
             for (int i = 0; i < lines.Length - 1; i += 2)
@@ -478,14 +477,14 @@ namespace AirconsoleConnectLE
         /// <summary>
         /// Data received from serial port
         /// </summary>
-        /// <param name="obj"></param>
-        private void SerialPort_DataReceived(byte obj)
+        /// <param name="value"></param>
+        private void SerialPort_DataReceived(byte value)
         {
             // Pass on received data to Airconsole
             if (outputStream != null)
             {
                 byte[] data = new byte[1];
-                data[0] = obj;
+                data[0] = value;
                 // Each byte from the local port is written to Airconsole as a single one-byte
                 // write.
                 outputStream.Write(data, 0, 1);
@@ -809,7 +808,7 @@ namespace AirconsoleConnectLE
         }
 
         // Window is closing, tidy up.
-        private void AirConsoleConnect_FormClosing(object sender, FormClosingEventArgs e)
+        private void AirconsoleConnectLE_FormClosing(object sender, FormClosingEventArgs e)
         {
             doDisconnect();
         }
@@ -949,7 +948,7 @@ namespace AirconsoleConnectLE
             this.Controls.Add(this.label1);
             this.Name = "AirconsoleConnectLE";
             this.Text = "Airconsole Connect LE";
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.AirConsoleConnect_FormClosing);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.AirconsoleConnectLE_FormClosing);
             this.Load += new System.EventHandler(this.AirconsoleConnectLE_Load);
             this.ResumeLayout(false);
             this.PerformLayout();
